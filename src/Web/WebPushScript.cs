@@ -3,6 +3,8 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using ZendeRio.MQ.Config;
 
+[assembly: WebResource("ZendeRio.MQ.Script.js", "text/javascript")]
+
 namespace ZendeRio.MQ.Web
 {
     internal class WebPushScript
