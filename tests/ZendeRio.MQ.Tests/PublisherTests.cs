@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Org.BouncyCastle.Asn1.Nist;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Agreement;
-using Org.BouncyCastle.Crypto.Digests;
 using Org.BouncyCastle.Crypto.Engines;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Modes;
@@ -145,10 +144,10 @@ namespace ZendeRio.MQ.Tests
             var agreement = new ECDHBasicAgreement();
             agreement.Init(receiver.Private);
             var shared = BigIntegers.AsUnsignedByteArray(32, agreement.CalculateAgreement(new ECPublicKeyParameters(domain.Curve.DecodePoint(senderKey), domain)));
-            var ikm = Hkdf(Auth, shared, Encoding.ASCII.GetBytes("Content-Encoding: auth\0"), 32);
+            var ikm = Encryptor.Hkdf(Auth, shared, Encoding.ASCII.GetBytes("Content-Encoding: auth\0"), 32);
             var context = Arrays.ConcatenateAll(Encoding.ASCII.GetBytes("P-256\0"), new byte[] { 0, 65 }, PublicKey(receiver), new byte[] { 0, 65 }, senderKey);
-            var key = Hkdf(salt, ikm, Arrays.Concatenate(Encoding.ASCII.GetBytes("Content-Encoding: aesgcm\0"), context), 16);
-            var nonce = Hkdf(salt, ikm, Arrays.Concatenate(Encoding.ASCII.GetBytes("Content-Encoding: nonce\0"), context), 12);
+            var key = Encryptor.Hkdf(salt, ikm, Arrays.Concatenate(Encoding.ASCII.GetBytes("Content-Encoding: aesgcm\0"), context), 16);
+            var nonce = Encryptor.Hkdf(salt, ikm, Arrays.Concatenate(Encoding.ASCII.GetBytes("Content-Encoding: nonce\0"), context), 12);
 
             var cipher = new GcmBlockCipher(new AesEngine());
             cipher.Init(false, new AeadParameters(new KeyParameter(key), 128, nonce));
@@ -156,15 +155,6 @@ namespace ZendeRio.MQ.Tests
             cipher.DoFinal(plain, cipher.ProcessBytes(request.Body, 0, request.Body.Length, plain, 0));
             var padding = plain[0] << 8 | plain[1];
             return Encoding.UTF8.GetString(plain, 2 + padding, plain.Length - 2 - padding);
-        }
-
-        static byte[] Hkdf(byte[] salt, byte[] ikm, byte[] info, int length)
-        {
-            var hkdf = new HkdfBytesGenerator(new Sha256Digest());
-            hkdf.Init(new HkdfParameters(ikm, salt, info));
-            var output = new byte[length];
-            hkdf.GenerateBytes(output, 0, length);
-            return output;
         }
     }
 }

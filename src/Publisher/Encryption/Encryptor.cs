@@ -64,7 +64,7 @@ namespace ZendeRio.MQ.Publisher.Encryption
             return new[] { (byte)(key.Length >> 8), (byte)key.Length };
         }
 
-        private static byte[] Hkdf(byte[] salt, byte[] ikm, byte[] info, int length)
+        internal static byte[] Hkdf(byte[] salt, byte[] ikm, byte[] info, int length)
         {
             var hkdf = new HkdfBytesGenerator(new Sha256Digest());
             hkdf.Init(new HkdfParameters(ikm, salt, info));
