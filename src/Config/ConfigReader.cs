@@ -70,9 +70,9 @@ namespace ZendeRio.MQ.Config
         {
             get
             {
-                // When no dataType is configured, no store is created and the getter returns
-                // whatever was assigned, which may be null.
-                if (_dataType == null && Config.DataType != null)
+                // When no WebPush section or no dataType is configured, no store is created and the
+                // getter returns whatever was assigned, which may be null.
+                if (_dataType == null && Config != null && Config.DataType != null)
                 {
                     object lockObj = _dataLock;
                     System.Threading.Monitor.Enter(lockObj);

@@ -47,9 +47,9 @@ namespace ZendeRio.MQ.Publisher {
                 
                 List<string> list;
                 if (AdditionalHeaders.TryGetValue(endpoint.Host, out list)) {
-                    if (list.Remove(headerName) && list.Count == 0) {
+                    removed = list.Remove(headerName);
+                    if (removed && list.Count == 0) {
                         AdditionalHeaders.Remove(endpoint.Host);
-                        removed = true;
                     }
                 }
             }

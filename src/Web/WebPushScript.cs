@@ -25,7 +25,7 @@ namespace ZendeRio.MQ.Web
 
         public void RegisterScriptInclude(Control ctrl)
         {
-            if (ctrl.Page.ClientScript.IsClientScriptIncludeRegistered(ClientScriptServerId)) return;
+            if (ctrl.Page.ClientScript.IsClientScriptIncludeRegistered(typeof(WebPushScript), ClientScriptServerId)) return;
 
             var scriptUrl = ctrl.Page.ClientScript.GetWebResourceUrl(typeof(WebPushScript), "ZendeRio.MQ.Script.js");
             

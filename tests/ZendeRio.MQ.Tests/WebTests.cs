@@ -51,6 +51,20 @@ namespace ZendeRio.MQ.Tests
             Assert.IsType<TestStore>(ConfigReader.Data);
         }
 
+        [Fact]
+        public void PushHandler_WithoutTheWebPushSection_SaysThatNoStoreIsDefined()
+        {
+            var domain = AppDomain.CreateDomain("NoConfig", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = "none.config" });
+            try
+            {
+                Assert.Throws<InvalidOperationException>(() => domain.DoCallBack(() => new PushHandler().ProcessRequest(null)));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
         [Theory]
         [InlineData("PUT", "save")]
         [InlineData("DELETE", "remove")]
