@@ -30,9 +30,7 @@ namespace ZendeRio.MQ.Config
             {
                 if (!_configLoaded)
                 {
-                    object lockObj = _configLock;
-                    System.Threading.Monitor.Enter(lockObj);
-                    try
+                    lock (_configLock)
                     {
                         // Checked again under the lock because another thread may have loaded the
                         // section while this one was waiting.
@@ -46,20 +44,16 @@ namespace ZendeRio.MQ.Config
                             {
                                 // Reads the "WebPush" section from the running application's
                                 // app.config or web.config.
-                                _config = (WebPushSection)ConfigurationManager.GetSection("WebPush");
+                                _config = (WebPushSection)ConfigurationManager.GetSection(WebPushSection.Name);
                             }
                             else //read from configSource
                             {
                                 ExeConfigurationFileMap map = new ExeConfigurationFileMap();
                                 map.ExeConfigFilename = configPath;
-                                _config = (WebPushSection)ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None).GetSection("WebPush");
+                                _config = (WebPushSection)ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None).GetSection(WebPushSection.Name);
                             }
                             _configLoaded = true;
                         }
-                    }
-                    finally
-                    {
-                        System.Threading.Monitor.Exit(lockObj);
                     }
                 }
                 return _config;
@@ -74,9 +68,7 @@ namespace ZendeRio.MQ.Config
                 // getter returns whatever was assigned, which may be null.
                 if (_dataType == null && Config != null && Config.DataType != null)
                 {
-                    object lockObj = _dataLock;
-                    System.Threading.Monitor.Enter(lockObj);
-                    try
+                    lock (_dataLock)
                     {
                         if (_dataType == null)
                         {
@@ -90,10 +82,6 @@ namespace ZendeRio.MQ.Config
                             // instance is shared by every caller.
                             _dataType = (IWebPushData)Activator.CreateInstance(type);
                         }
-                    }
-                    finally
-                    {
-                        System.Threading.Monitor.Exit(lockObj);
                     }
                 }
                 return _dataType;

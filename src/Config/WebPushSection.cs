@@ -121,7 +121,7 @@ namespace ZendeRio.MQ.Config
         private const string DATA_TYPE = "dataType";
 
         /// <summary>
-        /// The same section name that ConfigReader passes to GetSection.
+        /// The section name that ConfigReader passes to GetSection.
         /// </summary>
         public const string Name = "WebPush";
 
