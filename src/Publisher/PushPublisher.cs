@@ -77,12 +77,11 @@ namespace ZendeRio.MQ.Publisher {
             try {
                 var request = new PushWebRequest(endpoint, _ttl, GetHeaders(endpoint));
                 request.SendMessage(p256dh, auth, payload);
-            } catch (PushException egdpoint) {
+            } catch (PushException ex) {
         
                 if (ConfigReader.Data == null) throw; 
 
-                var statusCode = egdpoint.StatusCode;
-                switch (statusCode) {
+                switch (ex.StatusCode) {
                     case PushException.ErrorCodeType.EndpointNotValid:
                         ConfigReader.Data.RemovePushEndpoint(endpoint.ToString(), p256dh, auth);
                         throw;

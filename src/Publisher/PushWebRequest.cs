@@ -64,9 +64,7 @@ namespace ZendeRio.MQ.Publisher
         {
             try {
                 using (var response = (HttpWebResponse)_request.GetResponse()) {
-                    var statusCode = response.StatusCode;
-
-                    switch (statusCode) {
+                    switch (response.StatusCode) {
                         case HttpStatusCode.OK:
                             using (var reader = new StreamReader(response.GetResponseStream())) {
                                 return reader.ReadToEnd();

@@ -71,8 +71,7 @@ namespace ZendeRio.MQ.Web
         
         protected override void OnInit(EventArgs e)
         {
-            var renderType = ScriptRender;
-            if (renderType == RenderType.Form)
+            if (ScriptRender == RenderType.Form)
                 Script.RegisterFormControls(this);
 
             base.OnInit(e);
