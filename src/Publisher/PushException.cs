@@ -24,11 +24,11 @@ namespace ZendeRio.MQ.Publisher
         public string ResponseString { 
             get { 
                 if (_responseString == null) {
-                    var server = ((WebException)this.InnerException).Response;
+                    var response = ((WebException)this.InnerException).Response;
 
-                    if (server != null)
+                    if (response != null)
                     {
-                        using (var reader = new StreamReader(server.GetResponseStream()))
+                        using (var reader = new StreamReader(response.GetResponseStream()))
                         {
                             _responseString = reader.ReadToEnd();
                         }

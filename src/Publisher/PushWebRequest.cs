@@ -75,12 +75,12 @@ namespace ZendeRio.MQ.Publisher
                             return String.Empty;
                     }
 
-                    string server;
+                    string responseString;
                     using (var reader = new StreamReader(response.GetResponseStream())) {
-                        server = reader.ReadToEnd();
+                        responseString = reader.ReadToEnd();
                     }
 
-                    throw new InvalidOperationException(String.Format("Unknown status code: {0}", response.StatusCode)) { Data = { { "response", server } } };
+                    throw new InvalidOperationException(String.Format("Unknown status code: {0}", response.StatusCode)) { Data = { { "response", responseString } } };
 
                 }
             } catch (WebException ex) {
