@@ -2,7 +2,7 @@ using System.IO;
 using System.Web.Script.Serialization;
 
 namespace ZendeRio.MQ {
-    internal struct Utils {
+    internal static class Utils {
         public static T JavaScriptDeserialize<T>(Stream inputStream) {
 
             using (var reader = new StreamReader(inputStream))
