@@ -71,7 +71,7 @@ namespace ZendeRio.MQ.Config
         /// <summary>
         /// Header entries are written as "add" elements inside the host's headers element.
         /// </summary>
-        [ConfigurationCollection(typeof(HostsCollection), AddItemName = "add")]
+        [ConfigurationCollection(typeof(HeadersCollection), AddItemName = "add")]
         [ConfigurationProperty(HEADERS, IsDefaultCollection = false, IsRequired = false)]
         public HeadersCollection Headers
         {
